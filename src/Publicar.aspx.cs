@@ -113,7 +113,7 @@ namespace ServiceALVIRIO
                     {
                         sData = node["nombreArchivo"].InnerText;
                         if (string.IsNullOrEmpty(sData))
-                            sErrors += " el campo  no contiene datos ";
+                            sErrors += " el campo nombreArchivo no contiene datos ";
                     }
                     else
                         sErrors += "Falta el tag NOMBREARCHIVO en XML";
@@ -148,7 +148,7 @@ namespace ServiceALVIRIO
                 //Mejora utilizacion en http
                 ServicePointManager.Expect100Continue = false;
                 //URL intercambio integracion
-                const string url = "https://intercambio.test.arba.gov.ar/Intercambio/publicarArchivoPorServicio.do";
+                string url = System.Web.Configuration.WebConfigurationManager.AppSettings["urlIntercambio"];
                 //Parametro Boundary
                 string boundary = "----------------------------" + DateTime.Now.Ticks.ToString("x");
                 //HttpWebRequest a enviar al servicio
