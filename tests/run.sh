@@ -63,11 +63,8 @@ rm -f /tmp/intercambio/10/20/datos.txt
 printf 'linea uno\nlinea dos\nlinea tres\n' > "$tmp/datos.txt"
 verificar "publica el archivo" "$(publicar "$(parametros u p 10 20 "$tmp" datos.txt)")" \
     "Archivo datos.txt publicado (31 bytes) para el acuerdo 10, item 20"
-if cmp -s "$tmp/datos.txt" /tmp/intercambio/10/20/datos.txt; then
-    pasaron=$((pasaron + 1)); echo "ok: el servicio guardo los mismos bytes"
-else
-    fallaron=$((fallaron + 1)); echo "FALLO: el servicio no guardo los mismos bytes"
-fi
+verificar "el servicio guardo los mismos bytes" \
+    "$(cmp "$tmp/datos.txt" /tmp/intercambio/10/20/datos.txt 2>&1 && echo iguales)" "iguales"
 
 : > "$tmp/vacio.txt"
 verificar "archivo vacio" "$(publicar "$(parametros u p 10 20 "$tmp" vacio.txt)")" "El archivo vacio.txt no contiene datos"
