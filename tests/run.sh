@@ -52,8 +52,7 @@ parametros() {
     echo "$tmp/parametros.xml"
 }
 
-pagina=$(curl -s "$url")
-verificar "la pagina abre con sus controles" "$(grep -o 'type="[a-z]*" name="[a-zA-Z0-9]*"\|id="lblResultado"' <<< "$pagina" | tr '\n' ' ')" \
+verificar "la pagina abre con sus controles" "$(grep -o 'type="[a-z]*" name="[a-zA-Z0-9]*"\|id="lblResultado"' "$tmp/pagina.html" | tr '\n' ' ')" \
     'type="file" name="archivoXML" type="submit" name="btnAceptar3" id="lblResultado"'
 
 verificar "falta un tag" "$(publicar "$(parametros u p 10 20 - datos.txt)")" "Falta el tag CARPETA en XML"
