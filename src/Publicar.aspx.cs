@@ -143,6 +143,15 @@ namespace ServiceALVIRIO
                 nvc["idAcuerdo"] = pAcuerdo;
                 nvc["idItem"] = pItem;
 
+                //Ruta del archivo a publicar, que debe quedar dentro de la carpeta
+                string sCarpeta = Path.GetFullPath(pCarpeta).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                string sRuta = Path.GetFullPath(Path.Combine(sCarpeta, pNombreArch));
+                if (!sRuta.StartsWith(sCarpeta, StringComparison.Ordinal))
+                {
+                    lblResultado.Text = "El archivo " + pNombreArch + " no esta dentro de la carpeta " + pCarpeta;
+                    return;
+                }
+
                 //Validacion del Certificado
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidarCertificado);
                 //Mejora utilizacion en http
@@ -159,8 +168,8 @@ namespace ServiceALVIRIO
                 _wref.Credentials = System.Net.CredentialCache.DefaultCredentials;
                 // Llama al servicio
                 Stream _requestStream = _wref.GetRequestStream();
-                // Write the boundary to separate the paramaters.
-                byte[] boundaryBytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
+                // Write the boundary to separate the paramaters, and the closing boundary.
+                byte[] boundaryBytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
                 byte[] trailer = System.Text.Encoding.ASCII.GetBytes("--" + boundary + "\r\n");
                 // format for POST field data must be in
                 // the form "--delimiter\r\nContent-Disposition: form-data; name=\"Key\"\r\nValue" 
@@ -185,7 +194,7 @@ namespace ServiceALVIRIO
                 byte[] headerBytes = System.Text.Encoding.UTF8.GetBytes(headerTemplate);
                 _requestStream.Write(headerBytes, 0, headerBytes.Length);
 
-                using (FileStream fileStream = new FileStream(Path.Combine(pCarpeta, pNombreArch), FileMode.Open, FileAccess.Read))
+                using (FileStream fileStream = new FileStream(sRuta, FileMode.Open, FileAccess.Read))
                 {
 
                     // Write out the file contents.
@@ -201,6 +210,7 @@ namespace ServiceALVIRIO
 
                     fileStream.Close();
                 } //Fin del using fileStream
+                _requestStream.Close();
 
 
 
@@ -210,11 +220,11 @@ namespace ServiceALVIRIO
                 var streamReader = new StreamReader(stream);
 
                 string response = streamReader.ReadToEnd();
+                webResponse.Close();
 
                 XmlDocument xmlResponse = new XmlDocument();
                 xmlResponse.XmlResolver = null;
                 xmlResponse.LoadXml(response);
-                webResponse.Close();
                 _wref = null;
                 webResponse = null;
 
@@ -231,7 +241,8 @@ namespace ServiceALVIRIO
                 else {
                     //Muestra mensaje OK
                     sXPath = "/SERVICIO/DATOS/CAMPO[@nombre=\"Mensaje\"]/@valor";
-                    sResultado = xmlResponse.SelectSingleNode(sXPath).InnerText;
+                    if (xmlResponse.SelectSingleNode(sXPath) != null)
+                        sResultado = xmlResponse.SelectSingleNode(sXPath).InnerText;
                 }
 
                 if (string.IsNullOrEmpty(sResultado)){

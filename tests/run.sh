@@ -69,6 +69,9 @@ verificar "el servicio guardo los mismos bytes" \
 verificar "archivo vacio" "$(publicar "$(parametros u p 10 20 "$tmp" vacio.txt)")" "El archivo vacio.txt no contiene datos"
 verificar "archivo inexistente" "$(publicar "$(parametros u p 10 20 "$tmp" noexiste.txt)")" \
     "Could not find file \"$tmp/noexiste.txt\""
+mkdir -p "$tmp/otra"
+verificar "archivo fuera de la carpeta" "$(publicar "$(parametros u p 10 20 "$tmp/otra" "$tmp/datos.txt")")" \
+    "El archivo $tmp/datos.txt no esta dentro de la carpeta $tmp/otra"
 
 echo "$pasaron passed, $fallaron failed"
 [ "$fallaron" -eq 0 ]

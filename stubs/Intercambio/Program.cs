@@ -37,6 +37,9 @@ static XElement Publicar(HttpListenerRequest pedido, string carpetaDestino)
 
     MemoryStream cuerpo = new MemoryStream();
     pedido.InputStream.CopyTo(cuerpo);
+    // Como todo lector de multipart, exige el boundary de cierre al final del cuerpo
+    if (!Encoding.ASCII.GetString(cuerpo.ToArray()).TrimEnd().EndsWith("--" + mBoundary.Groups[1].Value + "--"))
+        return Respuesta("ERROR", "mensaje", "El cuerpo multipart no termina con el boundary de cierre");
     Dictionary<string, byte[]> campos = new Dictionary<string, byte[]>();
     string nombreArchivo = null;
     foreach (byte[] parte in Partes(cuerpo.ToArray(), Encoding.ASCII.GetBytes("--" + mBoundary.Groups[1].Value)))
