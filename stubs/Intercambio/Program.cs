@@ -35,14 +35,16 @@ static XElement Publicar(HttpListenerRequest pedido, string carpetaDestino)
     if (!mBoundary.Success)
         return Respuesta("ERROR", "mensaje", "El pedido no es multipart/form-data");
 
-    MemoryStream cuerpo = new MemoryStream();
-    pedido.InputStream.CopyTo(cuerpo);
+    MemoryStream lectura = new MemoryStream();
+    pedido.InputStream.CopyTo(lectura);
+    byte[] cuerpo = lectura.ToArray();
+    string delimitador = "--" + mBoundary.Groups[1].Value;
     // Como todo lector de multipart, exige el boundary de cierre al final del cuerpo
-    if (!Encoding.ASCII.GetString(cuerpo.ToArray()).TrimEnd().EndsWith("--" + mBoundary.Groups[1].Value + "--"))
+    if (!Encoding.ASCII.GetString(cuerpo).TrimEnd().EndsWith(delimitador + "--"))
         return Respuesta("ERROR", "mensaje", "El cuerpo multipart no termina con el boundary de cierre");
     Dictionary<string, byte[]> campos = new Dictionary<string, byte[]>();
     string nombreArchivo = null;
-    foreach (byte[] parte in Partes(cuerpo.ToArray(), Encoding.ASCII.GetBytes("--" + mBoundary.Groups[1].Value)))
+    foreach (byte[] parte in Partes(cuerpo, Encoding.ASCII.GetBytes(delimitador)))
     {
         int finCabecera = Buscar(parte, Encoding.ASCII.GetBytes("\r\n\r\n"), 0);
         if (finCabecera < 0)
