@@ -60,7 +60,7 @@ namespace ServiceALVIRIO
                 string sAcuerdo = string.Empty;
                 string sItem = string.Empty;
                 string sCarpeta = string.Empty;
-                string sData = string.Empty;
+                string sNombreArch = string.Empty;
 
                 foreach (XmlNode node in xLista)
                 {
@@ -111,8 +111,8 @@ namespace ServiceALVIRIO
 
                     if (node.SelectSingleNode("nombreArchivo") != null)
                     {
-                        sData = node["nombreArchivo"].InnerText;
-                        if (string.IsNullOrEmpty(sData))
+                        sNombreArch = node["nombreArchivo"].InnerText;
+                        if (string.IsNullOrEmpty(sNombreArch))
                             sErrors += " el campo nombreArchivo no contiene datos ";
                     }
                     else
@@ -123,7 +123,7 @@ namespace ServiceALVIRIO
                     lblResultado.Text = sErrors;
                 }
                 else{
-                    publicarArchivo(sUsuario, sPass, sAcuerdo, sItem, sCarpeta, sData);
+                    publicarArchivo(sUsuario, sPass, sAcuerdo, sItem, sCarpeta, sNombreArch);
                 }
 
             }//Archivo parametro no tiene ruta
