@@ -169,8 +169,8 @@ namespace ServiceALVIRIO
                 // Llama al servicio
                 Stream _requestStream = _wref.GetRequestStream();
                 // Write the boundary to separate the paramaters, and the closing boundary.
-                byte[] boundaryBytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
-                byte[] trailer = System.Text.Encoding.ASCII.GetBytes("--" + boundary + "\r\n");
+                byte[] boundaryBytes = System.Text.Encoding.ASCII.GetBytes("--" + boundary + "\r\n");
+                byte[] trailer = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
                 // format for POST field data must be in
                 // the form "--delimiter\r\nContent-Disposition: form-data; name=\"Key\"\r\nValue" 
                 string formdataTemplate = "--" + boundary + "\r\nContent-Disposition: form-data; name=\"{0}\";\r\n\r\n{1}\r\n";
@@ -185,7 +185,7 @@ namespace ServiceALVIRIO
 
                 // File data parameter.
 
-                _requestStream.Write(trailer, 0, trailer.Length);
+                _requestStream.Write(boundaryBytes, 0, boundaryBytes.Length);
 
                 string headerTemplate = "Content-Disposition: form-data; name=\"file\"; filename=\"" +
                       pNombreArch + "\"" + "\r\nContent-Type: " + "application/octet-stream" + "\r\n\r\n";
@@ -206,7 +206,7 @@ namespace ServiceALVIRIO
                     } //Fin de while
 
                     
-                    _requestStream.Write(boundaryBytes, 0, boundaryBytes.Length);
+                    _requestStream.Write(trailer, 0, trailer.Length);
 
                     fileStream.Close();
                 } //Fin del using fileStream
